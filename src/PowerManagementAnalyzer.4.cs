@@ -43,7 +43,7 @@ namespace Torritix.TechHub.Plugins
             }
 
             /// <summary>
-            /// NumS5Requests is filled from the count of SystemOn marks, not SystemOff.
+            /// NumS5Requests is filled from the count of SystemOff marks (shutdowns).
             /// </summary>
             protected record ParserResult(int NumSuspendRequests, int NumS5Requests, IEnumerable<TimeSpan> SuspendTimeBin);
             
@@ -89,7 +89,7 @@ namespace Torritix.TechHub.Plugins
 
                     switch (newState)
                     {
-                        case SuspendState.SystemOn:
+                        case SuspendState.SystemOff:
                             numSkip++;
                             break;
                         case SuspendState.Suspend:
@@ -155,15 +155,15 @@ namespace Torritix.TechHub.Plugins
                     _dependencies?.SuspendResumeEvent
                                  ?.Where(x => x.Timestamp.Between(_fromTime, _toTime))
                                  .Where(x => x.Data.Type == SuspendResumeEventType.SuspendResumeEventPowersuspend
-                                             || x.Data.Type == SuspendResumeEventType.SuspendResumeEventPowerhibernate)
+                                             || x.Data.Type == SuspendResumeEventType.SuspendResumeEventPowerhibernate
+                                             || x.Data.Type == SuspendResumeEventType.SuspendResumeEventPowerstandby)
                                  .Select(x => (x.Data.Timestamp.ToDateTimeOffset(), SuspendState.Suspend)));
 
-                // Resume and standby events both end a suspend span.
+                // Resume events end a suspend span.
                 timelines.AddRange(
                     _dependencies?.SuspendResumeEvent
                                  ?.Where(x => x.Timestamp.Between(_fromTime, _toTime))
-                                 .Where(x => x.Data.Type == SuspendResumeEventType.SuspendResumeEventPowerresume
-                                             || x.Data.Type == SuspendResumeEventType.SuspendResumeEventPowerstandby)
+                                 .Where(x => x.Data.Type == SuspendResumeEventType.SuspendResumeEventPowerresume)
                                  .Select(x => (x.Data.Timestamp.ToDateTimeOffset(), SuspendState.Resume)));
 
                 // add OSBootInfo-based timeline

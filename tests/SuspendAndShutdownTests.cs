@@ -32,6 +32,25 @@ namespace Tests
         }
 
         [Fact]
+        public void StandbyStartsASuspendSpan()
+        {
+            var analysis = Analyze(
+                Event(At(13), SuspendResumeEventType.SuspendResumeEventPowerstandby),
+                Event(At(14), SuspendResumeEventType.SuspendResumeEventPowerresume));
+
+            Assert.Equal(1u, analysis.SuspendRequestsCounter);
+            Assert.Equal(TimeSpan.FromHours(1), analysis.TotalSuspendTime.ToTimeSpan());
+        }
+
+        [Fact]
+        public void ShutdownsAreCountedFromShutdownMarks()
+        {
+            var analysis = Analyze(Sample(At(20), new OsRestartShutdownInfo { LastShutdownTime = At(19).ToTimestamp() }));
+
+            Assert.Equal(1u, analysis.ShutdownRequestsCounter);
+        }
+
+        [Fact]
         public void NoSamplesThrowAndSamplesOutsideTheWindowGiveNothing()
         {
             Assert.Throws<InsufficientAnalyticsDependenciesException>(
