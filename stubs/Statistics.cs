@@ -1,7 +1,6 @@
 // Stand-in for the TechHub SDK, written from the plug-in's calls: statistics over a set of values.
 using System.Collections.Generic;
 using System.Linq;
-using Torritix.TechHub.Common.Utilities;
 
 namespace Torritix.TechHub.Common.Utilities
 {
