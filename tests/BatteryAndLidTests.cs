@@ -23,7 +23,7 @@ namespace Tests
         {
             var samples = new List<object> { Service(from, StatusType.Started), Service(to, StatusType.Paused) };
             for (var time = from + Quarter; time < to; time += Quarter)
-                samples.Add(Service(time, StatusType.Running, Quarter));
+                samples.Add(Running(time, Quarter));
             return samples;
         }
 
