@@ -34,7 +34,7 @@ namespace Torritix.TechHub.Plugins
         /// </summary>
         [BaseAnalyzer.AnalysisMethod]
         private List<AnalysisDatatypeItem<BatterySessionAnalysis>>
-            RunBatterySessionAnalysis(ItemId s, 
+            RunBatterySessionAnalysis(ItemId itemId, 
                                       DateTimeOffset fromTime, 
                                       DateTimeOffset toTime, 
                                       BatterySessionAnalyzerDependencies dependencies,
@@ -63,8 +63,8 @@ namespace Torritix.TechHub.Plugins
                 // combined on-time is meaningful.
                 bool isAnyPowerSamples = dependencies.PowerSource.Any() || dependencies.PowerEvent.Any();
                 
-                var x = Analyze(dependencies, fromTime, toTime, isAnyPowerSamples);
-                retVal.Add(new AnalysisDatatypeItem<BatterySessionAnalysis>(x, new ItemId(nameof(BatterySessionAnalysis)), DateTimeOffset.UtcNow));
+                var batterySessionAnalysis = Analyze(dependencies, fromTime, toTime, isAnyPowerSamples);
+                retVal.Add(new AnalysisDatatypeItem<BatterySessionAnalysis>(batterySessionAnalysis, new ItemId(nameof(BatterySessionAnalysis)), DateTimeOffset.UtcNow));
             }
             catch (Exception e)
             {

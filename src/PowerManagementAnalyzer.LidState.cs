@@ -31,7 +31,7 @@ namespace Torritix.TechHub.Plugins
         /// Returns at most one item; estimation failures are logged and give an empty list.
         /// </summary>
         [BaseAnalyzer.AnalysisMethod]
-        private List<AnalysisDatatypeItem<LidStateAnalysis>> RunLidStateAnalysis(ItemId s,
+        private List<AnalysisDatatypeItem<LidStateAnalysis>> RunLidStateAnalysis(ItemId itemId,
                                                                                 DateTimeOffset fromTime, 
                                                                                 DateTimeOffset toTime,
                                                                                 LidStateAnalyzerDependencies dependencies, 
@@ -88,11 +88,11 @@ namespace Torritix.TechHub.Plugins
         /// Same merge as the battery overload but with lid open/close as the tracked state; the
         /// output is not sorted here.
         /// </summary>
-        private IEnumerable<(DateTimeOffset, StateTimeEstimationHelper.Event, TimeSpan?)> ConvertSamples(LidStateAnalyzerDependencies _dependencies, 
+        private IEnumerable<(DateTimeOffset, StateTimeEstimationHelper.Event, TimeSpan?)> ConvertSamples(LidStateAnalyzerDependencies dependencies, 
                                                                                         DateTimeOffset fromTime, DateTimeOffset toTime)
         {
             // Populate by LidState time series
-            var lidStateTimeline = _dependencies.LidState
+            var lidStateTimeline = dependencies.LidState
                                         .Select(x => (x.Timestamp, x.Data.State))
                                         .Where(x => x.Timestamp >= fromTime && x.Timestamp <= toTime
                                                     &&
@@ -106,7 +106,7 @@ namespace Torritix.TechHub.Plugins
 
             // Populate by LidState change event time series
             lidStateTimeline.AddRange(
-                            _dependencies.LidEvent
+                            dependencies.LidEvent
                                         .Select(x => ((DateTimeOffset?)x.Data.Timestamp?.ToDateTimeOffset(), x.Data.StateChange))
                                         .Where(x => x.Item1 >= fromTime && x.Item1 <= toTime
                                                     &&
@@ -119,21 +119,21 @@ namespace Torritix.TechHub.Plugins
                                     default(TimeSpan?))));
 
             // Populate by OsBootInfo
-            lidStateTimeline.AddRange(_dependencies
+            lidStateTimeline.AddRange(dependencies
                                                     .OsBootInfo
                                                     .Select(x => x.Data.LastStartTime?.ToDateTimeOffset())
                                                     .Where((t) => t >= fromTime && t <= toTime)
                                                     .Select(t => (t.Value, StateTimeEstimationHelper.Event.DeviceOn, default(TimeSpan?))));
 
             // Populate by OsRestartShutdownInfo
-            lidStateTimeline.AddRange(_dependencies
+            lidStateTimeline.AddRange(dependencies
                                                     .OsRestartShutdownInfo
                                                     .Select(x => x.Data.LastShutdownTime?.ToDateTimeOffset())
                                                     .Where((t) => t >= fromTime && t <= toTime)
                                                     .Select(t => (t.Value, StateTimeEstimationHelper.Event.DeviceOff, default(TimeSpan?))));
 
             // Populate by ServiceStatus
-            lidStateTimeline.AddRange(_dependencies
+            lidStateTimeline.AddRange(dependencies
                                                     .ServiceStatus
                                                     .Select(x => ((DateTimeOffset?)x.Data.Timestamp?.ToDateTimeOffset(), x.Data.Status, x.Interval))
                                                     .Where(x => x.Item1 >= fromTime && x.Item1 <= toTime
@@ -142,7 +142,7 @@ namespace Torritix.TechHub.Plugins
 
             // Started counts as device on and Paused as device off; these events carry no
             // interval.
-            lidStateTimeline.AddRange(_dependencies
+            lidStateTimeline.AddRange(dependencies
                                                     .ServiceStatus
                                                     .Select(x => ((DateTimeOffset?)x.Data.Timestamp?.ToDateTimeOffset(), x.Data.Status))
                                                     .Where(x => x.Item1 >= fromTime && x.Item1 <= toTime

@@ -75,8 +75,8 @@ namespace Torritix.TechHub.Plugins
                 var laststate = SuspendState.Suspend;
                 var lastTimestamp = DateTimeOffset.MinValue;
                 var numSuspend = 0;
-                var numSkip = 0;
-                List<TimeSpan> interval = new();
+                var numShutdown = 0;
+                List<TimeSpan> suspendTimeBin = new();
                 foreach (var (timestamp, newState) in timeline)
                 {
                     if (timestamp < lastTimestamp)
@@ -90,7 +90,7 @@ namespace Torritix.TechHub.Plugins
                     switch (newState)
                     {
                         case SuspendState.SystemOff:
-                            numSkip++;
+                            numShutdown++;
                             break;
                         case SuspendState.Suspend:
                             if (laststate is SuspendState.SystemOff)
@@ -105,7 +105,7 @@ namespace Torritix.TechHub.Plugins
                                 // is strictly later; a zero-length suspend is dropped.
                                 if (sessionStart != default(DateTimeOffset) && sessionStart < timestamp)
                                 {
-                                    interval.Add(timestamp.Subtract(sessionStart));
+                                    suspendTimeBin.Add(timestamp.Subtract(sessionStart));
                                     numSuspend++;
                                 }
                             }
@@ -120,7 +120,7 @@ namespace Torritix.TechHub.Plugins
                     lastTimestamp = timestamp;
                 }
 
-                return new ParserResult(numSuspend, numSkip, interval);
+                return new ParserResult(numSuspend, numShutdown, suspendTimeBin);
             }
         }
 
@@ -188,33 +188,33 @@ namespace Torritix.TechHub.Plugins
             /// </summary>
             public SuspendAndShutdownAnalysis Analyze()
             {
-                var x = EstimateTimeline(GetEventTimeline());
+                var result = EstimateTimeline(GetEventTimeline());
 
                 // Spans are floored to whole minutes before bucketing; 59.5 minutes counts as 59
                 // and lands in the 30-59 bucket.
-                var z = x.SuspendTimeBin.Select(x => Math.Floor(x.TotalMinutes)).ComputeStatistics();
+                var statistics = result.SuspendTimeBin.Select(x => Math.Floor(x.TotalMinutes)).ComputeStatistics();
 
                 // TotalSuspendTime is the unfloored sum of ticks, so it can exceed the sum of the
                 // bucketed minutes.
                 return new SuspendAndShutdownAnalysis
                 {
-                    TotalSuspendTime = new TimeSpan(x.SuspendTimeBin.Sum(x => x.Ticks)).ToDuration(),
-                    SuspendRequestsCounter = (uint)x.NumSuspendRequests,
-                    ShutdownRequestsCounter = (uint)x.NumS5Requests,
-                    SuspendEventBin0To30Mins = (uint)z.Distribution.SumInRange(0, 29, true, true),
-                    SuspendEventBin30To60Mins = (uint)z.Distribution.SumInRange(30, 59, true, true),
-                    SuspendEventBin60To120Mins = (uint)z.Distribution.SumInRange(60, 119, true, true),
-                    SuspendEventBin120To240Mins = (uint)z.Distribution.SumInRange(120, 239, true, true),
-                    SuspendEventBin240To480Mins = (uint)z.Distribution.SumInRange(240, 479, true, true),
-                    SuspendEventBin480To960Mins = (uint)z.Distribution.SumInRange(480, 959, true, true),
-                    SuspendEventBinGreaterThanOrEqualTo960Mins = (uint)z.Distribution.SumOverRange(959),
+                    TotalSuspendTime = new TimeSpan(result.SuspendTimeBin.Sum(x => x.Ticks)).ToDuration(),
+                    SuspendRequestsCounter = (uint)result.NumSuspendRequests,
+                    ShutdownRequestsCounter = (uint)result.NumS5Requests,
+                    SuspendEventBin0To30Mins = (uint)statistics.Distribution.SumInRange(0, 29, true, true),
+                    SuspendEventBin30To60Mins = (uint)statistics.Distribution.SumInRange(30, 59, true, true),
+                    SuspendEventBin60To120Mins = (uint)statistics.Distribution.SumInRange(60, 119, true, true),
+                    SuspendEventBin120To240Mins = (uint)statistics.Distribution.SumInRange(120, 239, true, true),
+                    SuspendEventBin240To480Mins = (uint)statistics.Distribution.SumInRange(240, 479, true, true),
+                    SuspendEventBin480To960Mins = (uint)statistics.Distribution.SumInRange(480, 959, true, true),
+                    SuspendEventBinGreaterThanOrEqualTo960Mins = (uint)statistics.Distribution.SumOverRange(959),
                 };
             }
         }
 
         [BaseAnalyzer.AnalysisMethod]
         private List<AnalysisDatatypeItem<SuspendAndShutdownAnalysis>>
-            RunSuspendAndShutdownAnalysis(ItemId s,
+            RunSuspendAndShutdownAnalysis(ItemId itemId,
                                           DateTimeOffset fromTime,
                                           DateTimeOffset toTime,
                                           SuspendAndShutdownAnalyzerDependencies dependencies, 
