@@ -99,7 +99,7 @@ namespace Torritix.TechHub.Plugins
             // Populate by PowerSource change event time series
             pwrSourceTimeline.AddRange(
                                     dependencies.PowerEvent
-                                                .Select(x => ((DateTimeOffset?)x.Data.Timestamp?.ToDateTimeOffset(), x.Data.StateChange))
+                                                .Select(x => (x.Data.Timestamp?.ToDateTimeOffset(), x.Data.StateChange))
                                                 .Where(x => x.Item1 >= fromTime && x.Item1 <= toTime
                                                             &&
                                                             (x.StateChange == PowerStatus.AcPower || x.StateChange == PowerStatus.BatteryPower)
@@ -128,7 +128,7 @@ namespace Torritix.TechHub.Plugins
             // Populate by ServiceStatus
             pwrSourceTimeline.AddRange(dependencies
                                                     .ServiceStatus
-                                                    .Select(x => ((DateTimeOffset?)x.Data.Timestamp?.ToDateTimeOffset(), x.Data.Status, x.Interval))
+                                                    .Select(x => (x.Data.Timestamp?.ToDateTimeOffset(), x.Data.Status, x.Interval))
                                                     .Where(x => x.Item1 >= fromTime && x.Item1 <= toTime
                                                         && (x.Item2 is ServiceStatus.Types.StatusType.Running))
                                                     .Select(x => (x.Item1.Value, StateTimeEstimationHelper.Event.DcsOn, x.Item3)));
@@ -137,7 +137,7 @@ namespace Torritix.TechHub.Plugins
             // collection interval, all others pass null.
             pwrSourceTimeline.AddRange(dependencies
                                                     .ServiceStatus
-                                                    .Select(x => ((DateTimeOffset?)x.Data.Timestamp?.ToDateTimeOffset(), x.Data.Status))
+                                                    .Select(x => (x.Data.Timestamp?.ToDateTimeOffset(), x.Data.Status))
                                                     .Where(x => x.Item1 >= fromTime && x.Item1 <= toTime
                                                         && (x.Item2 is ServiceStatus.Types.StatusType.Started or ServiceStatus.Types.StatusType.Paused))
                                                     .Select(x => (x.Item1.Value,

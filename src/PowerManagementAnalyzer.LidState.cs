@@ -107,7 +107,7 @@ namespace Torritix.TechHub.Plugins
             // Populate by LidState change event time series
             lidStateTimeline.AddRange(
                             dependencies.LidEvent
-                                        .Select(x => ((DateTimeOffset?)x.Data.Timestamp?.ToDateTimeOffset(), x.Data.StateChange))
+                                        .Select(x => (x.Data.Timestamp?.ToDateTimeOffset(), x.Data.StateChange))
                                         .Where(x => x.Item1 >= fromTime && x.Item1 <= toTime
                                                     &&
                                                     (x.StateChange is LidStateChangeEvent.Types.ChangeType.Open or LidStateChangeEvent.Types.ChangeType.Close)
@@ -135,7 +135,7 @@ namespace Torritix.TechHub.Plugins
             // Populate by ServiceStatus
             lidStateTimeline.AddRange(dependencies
                                                     .ServiceStatus
-                                                    .Select(x => ((DateTimeOffset?)x.Data.Timestamp?.ToDateTimeOffset(), x.Data.Status, x.Interval))
+                                                    .Select(x => (x.Data.Timestamp?.ToDateTimeOffset(), x.Data.Status, x.Interval))
                                                     .Where(x => x.Item1 >= fromTime && x.Item1 <= toTime
                                                         && (x.Item2 is ServiceStatus.Types.StatusType.Running))
                                                     .Select(x => (x.Item1.Value, StateTimeEstimationHelper.Event.DcsOn, x.Item3)));
@@ -144,7 +144,7 @@ namespace Torritix.TechHub.Plugins
             // interval.
             lidStateTimeline.AddRange(dependencies
                                                     .ServiceStatus
-                                                    .Select(x => ((DateTimeOffset?)x.Data.Timestamp?.ToDateTimeOffset(), x.Data.Status))
+                                                    .Select(x => (x.Data.Timestamp?.ToDateTimeOffset(), x.Data.Status))
                                                     .Where(x => x.Item1 >= fromTime && x.Item1 <= toTime
                                                         && (x.Item2 is ServiceStatus.Types.StatusType.Started or ServiceStatus.Types.StatusType.Paused))
                                                     .Select(x => (x.Item1.Value,

@@ -64,10 +64,10 @@ namespace Torritix.TechHub.Plugins
             /// </summary>
             protected ParserResult EstimateTimeline(IEnumerable<(DateTimeOffset, SuspendState)> timeline)
             {
-                ArgumentNullException.ThrowIfNull(timeline, $"{nameof(timeline)}");
+                ArgumentNullException.ThrowIfNull(timeline, nameof(timeline));
 
                 if (!timeline.Any())
-                    throw new DtpException($"Timeline should not be empty");
+                    throw new DtpException("Timeline should not be empty");
 
                 var sessionStart = _fromTime;
                 // Starting in Suspend with sessionStart at fromTime lets a leading Resume count
@@ -137,8 +137,7 @@ namespace Torritix.TechHub.Plugins
                 DateTimeOffset fromTime,
                 DateTimeOffset toTime, IDtpLog log) : base(fromTime, toTime, log)
             {
-                var dt = default(DateTime);
-                _defaultDateTime = dt.ToUniversalTime().ToTimestamp();
+                _defaultDateTime = default(DateTime).ToUniversalTime().ToTimestamp();
                 _dependencies = dependencies;
             }
 
